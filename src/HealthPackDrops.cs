@@ -35,7 +35,7 @@ internal sealed class HealthPackDrops : Feature
             return;
         }
 
-        var item = LevelItemSpawner.Pick(SemiFunc.itemType.health, true);
+        var item = LevelItemSpawner.Pick(SemiFunc.itemType.healthPack, true);
         if (!item)
         {
             return;

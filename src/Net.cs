@@ -32,7 +32,7 @@ internal static class Net
         }
     }
 
-    internal static void SendToOthers(byte eventCode, int[] data) =>
+    internal static void SendToOthers(byte eventCode, params int[] data) =>
         PhotonNetwork.RaiseEvent(eventCode, data, new RaiseEventOptions { Receivers = ReceiverGroup.Others }, SendOptions.SendReliable);
 
     // Whether the event came from the host with at least the given length of data.

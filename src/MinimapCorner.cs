@@ -1,0 +1,12 @@
+/*
+ * Where the minimap sits on the screen.
+ */
+namespace HostEssentials;
+
+internal enum MinimapCorner
+{
+    TopRight,
+    TopLeft,
+    MiddleLeft,
+    MiddleRight,
+}
