@@ -217,6 +217,7 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
+        public ICollection<ConfigEntryBase> Values => entries;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
