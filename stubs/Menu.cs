@@ -89,7 +89,62 @@ public class MenuManager : MonoBehaviour
     public readonly Dictionary<MenuPageIndex, GameObject> pages = new();
     public readonly List<MenuPage> open = new();
     public MenuPage currentMenuPage => open.LastOrDefault();
-    private void Awake() => instance = this;
+
+    // Builds the page templates the game ships: Settings with its buttons, and the gameplay
+    // settings page with a scroll box holding a header and a slider row.
+    private void Awake()
+    {
+        instance = this;
+        pages[MenuPageIndex.Settings] = Page("Menu Page Settings", page =>
+        {
+            Button(page, "GAMEPLAY", -40f);
+            Button(page, "AUDIO", -90f);
+        });
+        pages[MenuPageIndex.SettingsGameplay] = Page("Menu Page Settings Gameplay", page =>
+        {
+            var box = Ui("Scroll Box", page, typeof(MenuScrollBox)).GetComponent<MenuScrollBox>();
+            box.enabled = false;
+            var mask = Ui("Mask", box.transform);
+            ((RectTransform)mask.transform).sizeDelta = new Vector2(400f, 300f);
+            box.scroller = (RectTransform)Ui("Scroller", mask.transform).transform;
+            Label(Ui("Header", box.scroller), "GAMEPLAY", 40f);
+            var slider = Ui("Slider - Tumble", box.scroller, typeof(MenuSlider)).GetComponent<MenuSlider>();
+            slider.elementNameText = Label(slider.gameObject, "TUMBLE", 30f);
+        });
+    }
+
+    private GameObject Page(string name, System.Action<Transform> fill)
+    {
+        var page = Ui(name, transform, typeof(CanvasGroup), typeof(MenuPage));
+        page.SetActive(false);
+        Button(page.transform, "BACK", -300f).transform.SetParent(Ui("Back", page.transform).transform, false);
+        fill(page.transform);
+        return page;
+    }
+
+    private static GameObject Ui(string name, Transform parent, params System.Type[] types)
+    {
+        var piece = new GameObject(name, typeof(RectTransform));
+        piece.transform.SetParent(parent, false);
+        foreach (var type in types) piece.AddComponent(type);
+        return piece;
+    }
+
+    private static TextMeshProUGUI Label(GameObject owner, string text, float height)
+    {
+        ((RectTransform)owner.transform).sizeDelta = new Vector2(300f, height);
+        var label = Ui("Text", owner.transform, typeof(TextMeshProUGUI)).GetComponent<TextMeshProUGUI>();
+        label.text = text;
+        return label;
+    }
+
+    private static GameObject Button(Transform parent, string text, float y)
+    {
+        var button = Ui("Menu Button - " + char.ToUpper(text[0]) + text.Substring(1).ToLower(), parent, typeof(Button), typeof(MenuButton));
+        Label(button, text, 40f);
+        ((RectTransform)button.transform).anchoredPosition = new Vector2(0f, y);
+        return button;
+    }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public MenuPage PageOpen(MenuPageIndex menuPageIndex, bool addedPageOnTop = false)

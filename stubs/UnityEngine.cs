@@ -21,11 +21,25 @@ namespace UnityEngine
         private static int nextId;
         internal bool destroyed;
         internal bool persistent;
-        private readonly int id = ++nextId;
-        public string name { get; set; } = "";
+        private int id = ++nextId;
+        private string ownName = "";
+        // A component's name is its GameObject's, as in Unity.
+        public string name
+        {
+            get => this is Component { gameObject: { } owner } ? owner.name : ownName;
+            set { if (this is Component { gameObject: { } owner }) owner.name = value; else ownName = value; }
+        }
         public HideFlags hideFlags { get; set; }
 
         protected Object() => live.Add(this);
+
+        // A memberwise copy becomes an object of its own.
+        internal Object Registered()
+        {
+            id = ++nextId;
+            live.Add(this);
+            return this;
+        }
 
         public int GetInstanceID() => id;
         public override string ToString() => name;
@@ -79,14 +93,13 @@ namespace UnityEngine
         public string tag = "Untagged";
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name)
+        public GameObject(string name) : this(name, Type.EmptyTypes) { }
+        // A RectTransform among the types takes the Transform's place, as in Unity.
+        public GameObject(string name, params Type[] types)
         {
             this.name = name;
-            Attach(new Transform());
-        }
-        public GameObject(string name, params Type[] types) : this(name)
-        {
-            foreach (var type in types) AddComponent(type);
+            Attach(types.Contains(typeof(RectTransform)) ? new RectTransform() : new Transform());
+            foreach (var type in types.Where(type => type != typeof(RectTransform))) AddComponent(type);
         }
 
         public Transform transform => (Transform)components[0];
@@ -223,7 +236,7 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public string tag => gameObject.tag;
-        internal virtual Component Copy() => (Component)MemberwiseClone();
+        internal virtual Component Copy() => (Component)((Object)MemberwiseClone()).Registered();
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
         public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
