@@ -503,6 +503,7 @@ public class Enemy : MonoBehaviour
 {
     private EnemyHealth Health;
     public Transform CustomValuableSpawnTransform, CenterTransform;
+    private void Awake() => Health = GetComponent<EnemyHealth>();
 }
 
 public class EnemyHealth : MonoBehaviourPun
