@@ -1,4 +1,5 @@
 using HarmonyLib;
+using BepInEx.Logging;
 using HostEssentials;
 using Photon.Pun;
 using UnityEngine;
@@ -27,5 +28,40 @@ public class ItemTests : PluginTest
         Settings.InfiniteBatteries.Value = false;
         battery.RemoveFullBar();
         Assert.True(battery.batteryLife < 100f);
+    }
+
+    [Fact]
+    public void LoadoutTopsUpPurchasedItemsForTheLevel()
+    {
+        PhotonNetwork.OpenRoom();
+        PhotonNetwork.AddPlayer("Guest");
+        var run = new GameObject("Run").AddComponent<RunManager>();
+        run.levelCurrent = new Level("Level - Factory");
+        run.levels.Add(run.levelCurrent);
+        var stats = new GameObject("Stats").AddComponent<StatsManager>();
+        var a = LoadoutPageTests.MakeItem("A", SemiFunc.itemType.gun);
+        var b = LoadoutPageTests.MakeItem("B", SemiFunc.itemType.melee);
+        stats.itemDictionary[a.name] = a;
+        stats.itemDictionary[b.name] = b;
+        stats.itemsPurchased[a.name] = 1;
+        var manager = new GameObject("Items").AddComponent<ItemManager>();
+        for (var slot = 0; slot < 10; slot++)
+            manager.itemVolumes.Add(new GameObject("Volume").AddComponent<ItemVolume>());
+        Settings.LoadoutItems.Value = "A#3;B;Nowhere";
+
+        manager.GetPurchasedItems();
+        manager.GetPurchasedItems();
+
+        Assert.Equal(3, manager.purchasedItems.Count(item => item == a));
+        Assert.Equal(2, manager.purchasedItems.Count(item => item == b));
+        Assert.Single(ManualLogSource.Lines, line => line.Contains("\"Nowhere\" does not exist"));
+    }
+
+    [Fact]
+    public void LoadoutParseAndSerializeKeepTheirRules()
+    {
+        var parsed = Loadout.Parse(" A #3;B;;C#0;D#50;E#x");
+        Assert.Equal(new[] { ("A", 3), ("B", -1), ("D", 20), ("E", -1) }, parsed.Select(entry => (entry.Key, entry.Value)));
+        Assert.Equal("A#3;B;D#20;E", Loadout.Serialize(parsed));
     }
 }
