@@ -381,7 +381,6 @@ public class ExtractionPoint : MonoBehaviourPun
     private int haulCurrent;
     public int haulGoal;
     private float successDelay = 1.5f;
-    private float successTimer;
     public AnimationCurve buttonPressAnimationCurve = new();
     public Sound soundButton = new();
     public Transform shopStation, shopButton;
@@ -391,23 +390,20 @@ public class ExtractionPoint : MonoBehaviourPun
     private void StateSet(State state) => stateSetTo = currentState = state;
     internal void StateSetInternal(State state) => StateSet(state);
 
-    // Starts the success countdown once the haul meets the goal, and succeeds when it ends.
+    // Counts the success delay down while the haul meets the goal, then heads into SuccessDelay.
     [NoInline(MethodImplOptions.NoInlining)]
     private void HaulChecker()
     {
-        if (currentState == State.Active && haulGoalFetched && haulCurrent >= haulGoal)
-        {
-            stateSetTo = State.SuccessDelay;
-            successTimer = successDelay;
-        }
+        if (!haulGoalFetched || haulCurrent < haulGoal) return;
+        successDelay -= Time.deltaTime;
+        if (successDelay <= 0f) stateSetTo = State.SuccessDelay;
     }
 
     private void Update()
     {
         if (!SemiFunc.IsMasterClientOrSingleplayer()) return;
         if (currentState == State.Active) HaulChecker();
-        if (stateSetTo == State.SuccessDelay && currentState != State.SuccessDelay) currentState = State.SuccessDelay;
-        if (currentState == State.SuccessDelay && (successTimer -= Time.deltaTime) <= 0f) StateSet(State.Success);
+        currentState = stateSetTo;
     }
 
     [NoInline(MethodImplOptions.NoInlining)]
