@@ -39,4 +39,39 @@ public class LobbyTests : PluginTest
         Settings.SavePublicGames.Value = false;
         Assert.Equal(new[] { GameManager.LobbyTypes.Private, GameManager.LobbyTypes.Public }, stats.savedLobbyTypes);
     }
+
+    [Fact]
+    public void TeamWipeKeepsTheSaveAndSkipArenaRestartsTheLevel()
+    {
+        var folder = Path.Combine(Application.persistentDataPath, "saves", "Run1");
+        Directory.CreateDirectory(folder);
+        File.WriteAllText(Path.Combine(folder, "Run1.es3"), "");
+        var stats = new GameObject("Stats").AddComponent<StatsManager>();
+        stats.LoadGame("Run1", null);
+        var run = new GameObject("Run").AddComponent<RunManager>();
+        var level = new Level("Level - Factory");
+        run.levels.Add(level);
+        run.levelArena = new Level("Level - Arena");
+        run.levelCurrent = level;
+
+        run.ChangeLevel(false, true);
+        Assert.Equal(0, stats.saves);
+        Assert.Equal(run.levelArena, run.levelCurrent);
+
+        Settings.SkipArena.Value = true;
+        run.levelCurrent = level;
+        var loads = stats.loads;
+        run.ChangeLevel(false, true);
+        Assert.True(stats.loads > loads);
+        Assert.Equal((false, false, RunManager.ChangeLevelType.RunLevel), run.changes[^1]);
+        Assert.Equal(level, run.levelCurrent);
+
+        var data = new GameObject("Data").AddComponent<DataDirector>();
+        data.SaveDeleteCheck(true);
+        Assert.True(data.deleted); // left before any completed level
+        data.deleted = false;
+        run.levelsCompleted = 1;
+        data.SaveDeleteCheck(true);
+        Assert.False(data.deleted);
+    }
 }
