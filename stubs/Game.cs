@@ -707,7 +707,11 @@ public class WorldSpaceUIValueLost : WorldSpaceUIChild
     internal void Set(int amount, TextMeshProUGUI label) { value = amount; text = label; label.text = "-$" + amount; }
 }
 
-public class WorldSpaceUITTS : WorldSpaceUIChild { private TextMeshProUGUI text; }
+public class WorldSpaceUITTS : WorldSpaceUIChild
+{
+    private TextMeshProUGUI text;
+    private void Awake() => text = GetComponentInChildren<TextMeshProUGUI>(true);
+}
 
 public class WorldSpaceUIParent : MonoBehaviour
 {

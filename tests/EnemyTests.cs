@@ -60,4 +60,29 @@ public class EnemyTests : PluginTest
         enemy.DespawnedTimerSet(5f);
         Assert.Equal(5f, enemy.DespawnedTimer);
     }
+
+    [Fact]
+    public void HurtEnemyShowsStyledDamageAndAHealthLabelThatExpires()
+    {
+        new GameObject("Run").AddComponent<RunManager>();
+        var ui = new GameObject("UI").AddComponent<WorldSpaceUIParent>();
+        ui.TTSPrefab = new GameObject("TTS");
+        new GameObject("Text", typeof(TMPro.TextMeshProUGUI)).transform.SetParent(ui.TTSPrefab.transform);
+        ui.TTSPrefab.AddComponent<WorldSpaceUITTS>();
+        Settings.EnemyDamageColor.Value = "no colour"; // falls back to orange
+        var health = MakeEnemy().GetComponentInChildren<EnemyHealth>();
+
+        health.Hurt(30, Vector3.zero);
+        Engine.Step();
+
+        var damage = ui.GetComponentInChildren<WorldSpaceUIValueLost>().GetComponent<TMPro.TextMeshProUGUI>();
+        Assert.Equal("-30", damage.text);
+        Assert.Equal(Settings.EnemyDamageFontSize.Value, damage.fontSize);
+        Assert.Equal(new Color(1f, 0.5f, 0f), damage.color);
+        var label = ui.GetComponentInChildren<EnemyHealthLabel>();
+        Assert.Equal("70/100", label.GetComponentInChildren<TMPro.TextMeshProUGUI>().text);
+
+        Engine.Step(Settings.EnemyHealthSeconds.Value + 1f);
+        Assert.False(label);
+    }
 }
