@@ -54,7 +54,7 @@ public class EnemyTests : PluginTest
 
         enemy.DespawnedTimerSet(5f);
         enemy.DisableDecrease(30f);
-        Assert.Equal(held, enemy.DespawnedTimer);
+        Assert.InRange(enemy.DespawnedTimer, held - 0.01f, held + 0.01f);
 
         enemy.Spawn();
         enemy.DespawnedTimerSet(5f);

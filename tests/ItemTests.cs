@@ -64,4 +64,25 @@ public class ItemTests : PluginTest
         Assert.Equal(new[] { ("A", 3), ("B", -1), ("D", 20), ("E", -1) }, parsed.Select(entry => (entry.Key, entry.Value)));
         Assert.Equal("A#3;B;D#20;E", Loadout.Serialize(parsed));
     }
+
+    [Fact]
+    public void FullShopStocksEverySpawnableItemAndKeepsTheBudget()
+    {
+        var stats = new GameObject("Stats").AddComponent<StatsManager>();
+        var gun = LoadoutPageTests.MakeItem("Gun", SemiFunc.itemType.gun);
+        var pack = LoadoutPageTests.MakeItem("Health Pack", SemiFunc.itemType.healthPack);
+        var broken = LoadoutPageTests.MakeItem("Broken", SemiFunc.itemType.gun);
+        broken.disabled = true;
+        foreach (var item in new[] { gun, pack, broken })
+            stats.itemDictionary[item.name] = item;
+        var shop = new GameObject("Shop").AddComponent<ShopManager>();
+        shop.totalCurrency = 500; // affords nothing
+
+        shop.ShopInitialize();
+
+        Assert.Equal(new[] { gun }, shop.potentialItems);
+        Assert.Equal(new[] { pack }, shop.potentialItemHealthPacks);
+        Assert.Equal(500, shop.totalCurrency);
+        Assert.Equal(int.MaxValue, shop.itemSpawnTargetAmount);
+    }
 }
