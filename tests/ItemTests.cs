@@ -85,4 +85,30 @@ public class ItemTests : PluginTest
         Assert.Equal(500, shop.totalCurrency);
         Assert.Equal(int.MaxValue, shop.itemSpawnTargetAmount);
     }
+
+    [Fact]
+    public void LevelItemMarkersHideOnTheMapAndReturnWhenSwitchedOff()
+    {
+        var run = new GameObject("Run").AddComponent<RunManager>();
+        run.levelCurrent = new Level("Level - Factory");
+        run.levels.Add(run.levelCurrent);
+        var map = new GameObject("Map").AddComponent<Map>();
+        var entity = AccessTools.FieldRefAccess<MapCustom, MapCustomEntity>("mapCustomEntity");
+        MapCustomEntity Marker(SemiFunc.itemType type)
+        {
+            var found = new GameObject("Found", typeof(ItemAttributes), typeof(MapCustom));
+            found.GetComponent<ItemAttributes>().item = LoadoutPageTests.MakeItem(type.ToString(), type);
+            map.AddCustom(found.GetComponent<MapCustom>(), null, Color.white);
+            return entity(found.GetComponent<MapCustom>());
+        }
+
+        var drone = Marker(SemiFunc.itemType.drone);
+        var gun = Marker(SemiFunc.itemType.gun);
+        Assert.False(drone.gameObject.activeSelf);
+        Assert.True(gun.gameObject.activeSelf);
+
+        Settings.HideLevelItemsOnMap.Value = false;
+        Assert.True(drone.gameObject.activeSelf);
+        Assert.True(Marker(SemiFunc.itemType.item_upgrade).gameObject.activeSelf);
+    }
 }
