@@ -617,7 +617,7 @@ public class ItemAttributes : MonoBehaviourPun
     public Item item;
     private string itemAssetName;
     private int value;
-    private void Awake() => itemAssetName = item ? item.name : name;
+    private void Awake() => itemAssetName ??= item ? item.name : name;
 }
 
 public class MapCustomEntity : MonoBehaviour

@@ -111,4 +111,38 @@ public class ItemTests : PluginTest
         Assert.True(drone.gameObject.activeSelf);
         Assert.True(Marker(SemiFunc.itemType.item_upgrade).gameObject.activeSelf);
     }
+
+    [Fact]
+    public void FreeHidingSpotsGetUpgradesThatAreBoughtAtExtraction()
+    {
+        var run = new GameObject("Run").AddComponent<RunManager>();
+        run.levelCurrent = new Level("Level - Factory");
+        run.levels.Add(run.levelCurrent);
+        var stats = new GameObject("Stats").AddComponent<StatsManager>();
+        var upgrade = LoadoutPageTests.MakeItem("Upgrade Strength", SemiFunc.itemType.item_upgrade);
+        foreach (var part in new[] { typeof(ItemAttributes), typeof(RoomVolumeCheck), typeof(PhysGrabObject) })
+            upgrade.prefab.Prefab.AddComponent(part);
+        stats.itemDictionary[upgrade.name] = upgrade;
+        Settings.UpgradeChance.Value = 100f;
+        var director = new GameObject("Valuables").AddComponent<ValuableDirector>();
+        ValuableVolume Spot(Transform parent = null)
+        {
+            var spot = new GameObject("Spot").AddComponent<ValuableVolume>();
+            spot.transform.SetParent(parent);
+            return spot;
+        }
+        Spot();
+        AccessTools.Method(typeof(ValuableDirector), "SpawnValuable").Invoke(director, new object[] { null, Spot(), "" }); // taken
+        Spot(new GameObject("Switch").AddComponent<ValuablePropSwitch>().transform);
+        List<GameObject> Found() => UnityEngine.Object.FindObjectsByType<GameObject>(FindObjectsSortMode.None).Where(found => found.name == "Item Upgrade Strength(Clone)").ToList();
+
+        AccessTools.Method(typeof(ValuableDirector), "VolumesAndSwitchSetup").Invoke(director, null);
+
+        var spawned = Assert.Single(Found());
+        spawned.GetComponent<RoomVolumeCheck>().CurrentRooms.Add(new GameObject("Extraction Room").AddComponent<RoomVolume>());
+        spawned.GetComponent<RoomVolumeCheck>().CurrentRooms[0].Extraction = true;
+        new GameObject("Extraction").AddComponent<ExtractionPoint>().DestroyAllPhysObjectsInHaulList();
+        Assert.Equal(1, stats.itemsPurchased[upgrade.name]);
+        Assert.Empty(Found());
+    }
 }
