@@ -74,4 +74,29 @@ public class LobbyTests : PluginTest
         data.SaveDeleteCheck(true);
         Assert.False(data.deleted);
     }
+
+    [Fact]
+    public void LateJoinOpensTheRunningLevelAndAPublicGameOnlyWhenAllowed()
+    {
+        var room = PhotonNetwork.OpenRoom();
+        room.IsOpen = false; // the game closes the room for a level
+        var run = new GameObject("Run").AddComponent<RunManager>();
+        run.levelCurrent = new Level("Level - Factory");
+        run.levels.Add(run.levelCurrent);
+        var manager = new GameObject("Manager").AddComponent<GameManager>();
+        HarmonyLib.AccessTools.FieldRefAccess<GameManager, bool>("connectRandom")(manager) = true; // public
+        new GameObject("Director").AddComponent<GameDirector>();
+        var steam = new GameObject("Steam").AddComponent<SteamLobbyManager>();
+        PhotonNetwork.LoadLevel("Reload");
+        new GameObject("Level").AddComponent<LevelGenerator>();
+
+        Engine.Step();
+        Engine.Step();
+        Assert.False(room.IsOpen);
+
+        Settings.LateJoinPublic.Value = true;
+        Engine.Step();
+        Assert.True(room.IsOpen);
+        Assert.False(steam.locked);
+    }
 }
