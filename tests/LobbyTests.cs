@@ -1,3 +1,4 @@
+using BepInEx.Logging;
 using HostEssentials;
 using Photon.Pun;
 using Photon.Realtime;
@@ -98,5 +99,51 @@ public class LobbyTests : PluginTest
         Engine.Step();
         Assert.True(room.IsOpen);
         Assert.False(steam.locked);
+    }
+
+    [Fact]
+    public void LateJoinerIsPlacedAndSentTheLevelAlone()
+    {
+        PhotonNetwork.OpenRoom();
+        var early = PhotonNetwork.AddPlayer("Early");
+        var run = new GameObject("Run").AddComponent<RunManager>();
+        run.levelCurrent = new Level("Level - Factory");
+        run.levels.Add(run.levelCurrent);
+        new GameObject("Manager").AddComponent<GameManager>();
+        new GameObject("Network").AddComponent<NetworkManager>();
+        var director = new GameObject("Director").AddComponent<GameDirector>();
+        new GameObject("Steam").AddComponent<SteamLobbyManager>();
+        new GameObject("Stats").AddComponent<StatsManager>();
+        PhotonNetwork.LoadLevel("Reload");
+        var level = new GameObject("Level").AddComponent<LevelGenerator>();
+        new GameObject("Assets").AddComponent<AssetManager>();
+        level.PlayerDeathHeadPrefab = new GameObject("PlayerDeathHead", typeof(PhotonView), typeof(PlayerDeathHead));
+        level.PlayerTumblePrefab = new GameObject("PlayerTumble", typeof(PhotonView), typeof(PlayerTumble));
+        PhotonNetwork.Prefabs[level.PlayerDeathHeadPrefab.name] = level.PlayerDeathHeadPrefab;
+        PhotonNetwork.Prefabs[level.PlayerTumblePrefab.name] = level.PlayerTumblePrefab;
+        var gone = EnemyTests.MakeEnemy();
+        var goneView = gone.gameObject.AddComponent<PhotonView>().Allocate();
+        gone.DespawnRPC();
+        new GameObject("Enemies").AddComponent<EnemyDirector>().enemiesSpawned.Add(gone);
+        var spawn = new GameObject("Spawn").AddComponent<SpawnPoint>();
+        spawn.transform.position = new Vector3(3f, 0f, 7f);
+        Engine.Step();
+
+        var late = PhotonNetwork.AddPlayer("Late");
+        Assert.Contains(ManualLogSource.Lines, line => line.Contains("Late is joining the running level."));
+        var avatar = new GameObject("Player", typeof(PhotonView), typeof(PlayerAvatar)).GetComponent<PlayerAvatar>();
+        avatar.GetComponent<PhotonView>().Allocate().OwnerActorNr = late.ActorNumber;
+        avatar.steamID = "7656";
+        director.PlayerList.Add(avatar);
+        Engine.Step();
+        Assert.Equal(spawn.transform.position, avatar.transform.position);
+        avatar.LoadingLevelAnimationCompletedRPC(new PhotonMessageInfo(late));
+        early.Received.Clear();
+        Engine.Step(1.5f);
+        Engine.Step();
+
+        Assert.Contains(late.Received, received => received.name == $"{goneView.ViewID}:DespawnRPC"); // the level's state
+        Assert.Empty(early.Received);
+        Assert.Empty(Errors);
     }
 }
