@@ -10,9 +10,7 @@ public class CartTests : PluginTest
     {
         PhotonNetwork.OpenRoom();
         var guest = PhotonNetwork.AddPlayer("Guest");
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level - Factory");
-        run.levels.Add(run.levelCurrent);
+        RunInLevel();
         new GameObject("Assets").AddComponent<AssetManager>();
         var cart = new GameObject("Pocket Cart", typeof(PhotonView), typeof(PhysGrabCart)).GetComponent<PhysGrabCart>();
         cart.GetComponent<PhotonView>().Allocate();

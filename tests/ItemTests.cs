@@ -35,9 +35,7 @@ public class ItemTests : PluginTest
     {
         PhotonNetwork.OpenRoom();
         PhotonNetwork.AddPlayer("Guest");
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level - Factory");
-        run.levels.Add(run.levelCurrent);
+        RunInLevel();
         var stats = new GameObject("Stats").AddComponent<StatsManager>();
         var a = LoadoutPageTests.MakeItem("A", SemiFunc.itemType.gun);
         var b = LoadoutPageTests.MakeItem("B", SemiFunc.itemType.melee);
@@ -89,9 +87,7 @@ public class ItemTests : PluginTest
     [Fact]
     public void LevelItemMarkersHideOnTheMapAndReturnWhenSwitchedOff()
     {
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level - Factory");
-        run.levels.Add(run.levelCurrent);
+        RunInLevel();
         var map = new GameObject("Map").AddComponent<Map>();
         var entity = AccessTools.FieldRefAccess<MapCustom, MapCustomEntity>("mapCustomEntity");
         MapCustomEntity Marker(SemiFunc.itemType type)
@@ -115,9 +111,7 @@ public class ItemTests : PluginTest
     [Fact]
     public void FreeHidingSpotsGetUpgradesThatAreBoughtAtExtraction()
     {
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level - Factory");
-        run.levels.Add(run.levelCurrent);
+        RunInLevel();
         var stats = new GameObject("Stats").AddComponent<StatsManager>();
         var upgrade = LoadoutPageTests.MakeItem("Upgrade Strength", SemiFunc.itemType.item_upgrade);
         foreach (var part in new[] { typeof(ItemAttributes), typeof(RoomVolumeCheck), typeof(PhysGrabObject) })

@@ -49,11 +49,9 @@ public class LobbyTests : PluginTest
         File.WriteAllText(Path.Combine(folder, "Run1.es3"), "");
         var stats = new GameObject("Stats").AddComponent<StatsManager>();
         stats.LoadGame("Run1", null);
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        var level = new Level("Level - Factory");
-        run.levels.Add(level);
+        var run = RunInLevel();
+        var level = run.levelCurrent;
         run.levelArena = new Level("Level - Arena");
-        run.levelCurrent = level;
 
         run.ChangeLevel(false, true);
         Assert.Equal(0, stats.saves);
@@ -81,9 +79,7 @@ public class LobbyTests : PluginTest
     {
         var room = PhotonNetwork.OpenRoom();
         room.IsOpen = false; // the game closes the room for a level
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level - Factory");
-        run.levels.Add(run.levelCurrent);
+        RunInLevel();
         var manager = new GameObject("Manager").AddComponent<GameManager>();
         HarmonyLib.AccessTools.FieldRefAccess<GameManager, bool>("connectRandom")(manager) = true; // public
         new GameObject("Director").AddComponent<GameDirector>();
@@ -106,9 +102,7 @@ public class LobbyTests : PluginTest
     {
         PhotonNetwork.OpenRoom();
         var early = PhotonNetwork.AddPlayer("Early");
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level - Factory");
-        run.levels.Add(run.levelCurrent);
+        RunInLevel();
         new GameObject("Manager").AddComponent<GameManager>();
         new GameObject("Network").AddComponent<NetworkManager>();
         var director = new GameObject("Director").AddComponent<GameDirector>();

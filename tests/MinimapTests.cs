@@ -7,9 +7,7 @@ public class MinimapTests : PluginTest
     [Fact]
     public void MinimapDrawsTheMapCameraInItsCornerAndTheKeyHidesIt()
     {
-        var run = new GameObject("Run").AddComponent<RunManager>();
-        run.levelCurrent = new Level("Level - Factory");
-        run.levels.Add(run.levelCurrent);
+        RunInLevel();
         new GameObject("Director").AddComponent<GameDirector>();
         var map = new GameObject("Map").AddComponent<Map>();
         var camera = new GameObject("Dirt Finder Map Camera").AddComponent<Camera>();

@@ -28,6 +28,15 @@ public abstract class PluginTest : IDisposable
         return loader.AddComponent<Plugin>().Config;
     }
 
+    // A run manager in a run level, as the game has it while a level is played.
+    protected static RunManager RunInLevel()
+    {
+        var run = new GameObject("Run").AddComponent<RunManager>();
+        run.levelCurrent = new Level("Level - Factory");
+        run.levels.Add(run.levelCurrent);
+        return run;
+    }
+
     protected static List<string> Errors => ManualLogSource.Lines.Where(line => line.StartsWith("[Error")).ToList();
 
     public virtual void Dispose()
