@@ -275,11 +275,11 @@ internal sealed class ExtractionConfirm : Feature
     {
         /// <summary>
         /// Harmony binds _message by matching the game method's parameter name, so the name must
-        /// stay as it is. Only the host acts on the message.
+        /// stay as it is. Only the host acts on the message, and only on its own avatar's words.
         /// </summary>
-        private static void Postfix(string _message)
+        private static void Postfix(PlayerAvatar __instance, string _message)
         {
-            if (SemiFunc.IsMasterClientOrSingleplayer())
+            if (SemiFunc.IsMasterClientOrSingleplayer() && __instance == PlayerAvatar.instance)
             {
                 OnChat(_message);
             }

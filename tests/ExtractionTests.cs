@@ -19,6 +19,8 @@ public class ExtractionTests : PluginTest
         AccessTools.FieldRefAccess<RoundDirector, ExtractionPoint>("extractionPointCurrent")(round) = point;
         AccessTools.Method(typeof(ExtractionPoint), "StateSet").Invoke(point, new object[] { ExtractionPoint.State.Active });
         var state = AccessTools.FieldRefAccess<ExtractionPoint, ExtractionPoint.State>("currentState");
+        PlayerAvatar.instance = new GameObject("Host", typeof(PhotonView), typeof(PlayerAvatar)).GetComponent<PlayerAvatar>();
+        var guestAvatar = new GameObject("Guest", typeof(PhotonView), typeof(PlayerAvatar)).GetComponent<PlayerAvatar>();
         void Confirm() => PhotonNetwork.NetworkingClient.Receive(new EventData { Code = 176, Sender = guest.ActorNumber, CustomData = view.ViewID });
 
         point.GoalSet(100, 50);
@@ -26,6 +28,9 @@ public class ExtractionTests : PluginTest
         Confirm(); // an unmet goal is never confirmed
         point.GoalSet(100, 150);
         for (var frame = 0; frame < 50; frame++) Engine.Step(0.1f);
+        Assert.Equal(ExtractionPoint.State.Active, state(point));
+        guestAvatar.ChatMessageSpeak("go"); // only the host's own chat word confirms
+        Engine.Step();
         Assert.Equal(ExtractionPoint.State.Active, state(point));
 
         Confirm();
