@@ -106,9 +106,11 @@ internal sealed class Minimap : Feature
             HandleKeys();
 
         // Outside a level the caches and the zoom capture are dropped, so the next level finds its
-        // own camera and default size.
+        // own camera and default size, and a map forced on here is closed as on disable.
         if (!InLevel())
         {
+            if (forcedMap && (bool)Map.Instance && !IsMapToolOpen())
+                Map.Instance.ActiveSet(false);
             mapCamera = null;
             mapTexture = null;
             defaultZoom = -1f;
