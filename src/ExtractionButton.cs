@@ -73,7 +73,7 @@ internal static class ExtractionButton
     /// <summary>
     /// The copy currently active, so switching hides the previous one.
     /// </summary>
-    private static ExtractionButton.Station shown;
+    private static Station shown;
     private static bool copyFailureReported;
 
     internal static void Tick()

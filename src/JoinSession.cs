@@ -136,7 +136,7 @@ internal static class JoinSession
     /// LoadTimeout times the most cosmetic level loops, and never less than LoadTimeout: with 3
     /// loops it is 180 s, and with no ValuableDirector or 0 loops it is 60 s.
     /// </summary>
-    private static float LongestCosmeticCooldown => Mathf.Max(JoinSession.LoadTimeout, JoinSession.LoadTimeout * (ValuableDirector.instance ? ValuableDirector.instance.cosmeticWorldObjectsLevelLoopsMax : 0));
+    private static float LongestCosmeticCooldown => Mathf.Max(LoadTimeout, LoadTimeout * (ValuableDirector.instance ? ValuableDirector.instance.cosmeticWorldObjectsLevelLoopsMax : 0));
 
     private static bool LevelLive => levelActive && LevelGenerator.Instance && LevelGenerator.Instance.Generated;
 
@@ -263,7 +263,7 @@ internal static class JoinSession
             // item i=4 lands on point 1 at height 0.3 + 0.4*1 = 0.7, and i=6 lands on point 0 at
             // 1.1.
             Transform point = points[i % points.Count];
-            Vector3 pos = point.position + Vector3.up * (JoinSession.DropLift + JoinSession.DropStack * (i / points.Count));
+            Vector3 pos = point.position + Vector3.up * (DropLift + DropStack * (i / points.Count));
 
             // The item's inventory slot is cleared in the stored stats for the leaving player, but
             // only when both the Steam ID and the slot index are known.
@@ -281,7 +281,7 @@ internal static class JoinSession
             item.photonView.RPC("RPC_UpdateItemState", RpcTarget.All, 3, -1, localAvatar.photonView.ViewID);
 
             JoinAccess.ItemTeleportPosition(item) = pos;
-            JoinAccess.ItemTeleportTimer(item) = JoinSession.DropHoldTime;
+            JoinAccess.ItemTeleportTimer(item) = DropHoldTime;
         }
         return carried.Count;
     }
@@ -302,7 +302,7 @@ internal static class JoinSession
             bool taken = false;
             foreach (PlayerAvatar other in GameDirector.instance.PlayerList)
             {
-                if (other && Vector3.Distance(other.transform.position, spawnPoint.transform.position) < JoinSession.DropPointTakenRadius)
+                if (other && Vector3.Distance(other.transform.position, spawnPoint.transform.position) < DropPointTakenRadius)
                 {
                     taken = true;
                     break;
@@ -329,7 +329,7 @@ internal static class JoinSession
 
         if (SemiFunc.RunIsLobby())
         {
-            arrival.ArriveAt = Time.realtimeSinceStartup + JoinSession.LobbySettleDelay;
+            arrival.ArriveAt = Time.realtimeSinceStartup + LobbySettleDelay;
             return;
         }
 
@@ -350,7 +350,7 @@ internal static class JoinSession
         if (!arrival.FlagsSent)
             SendLoadingFlags(arrival);
 
-        arrival.ArriveAt = Time.realtimeSinceStartup + JoinSession.SettleDelay;
+        arrival.ArriveAt = Time.realtimeSinceStartup + SettleDelay;
     }
 
     /// <summary>
@@ -390,10 +390,10 @@ internal static class JoinSession
 
             // Logged once; after this, HoldTransitions ignores the arrival, but it keeps being
             // tracked.
-            if (!arrival.TimedOut && now - arrival.EnteredAt >= JoinSession.LoadTimeout)
+            if (!arrival.TimedOut && now - arrival.EnteredAt >= LoadTimeout)
             {
                 arrival.TimedOut = true;
-                Plugin.Log.LogWarning($"{arrival.Player.NickName} did not load in {JoinSession.LoadTimeout:0} seconds; level changes no longer wait.");
+                Plugin.Log.LogWarning($"{arrival.Player.NickName} did not load in {LoadTimeout:0} seconds; level changes no longer wait.");
             }
 
             if (!avatar)
@@ -411,7 +411,7 @@ internal static class JoinSession
 
             // Example: the avatar appears at t=100 with no Steam ID; Place runs as soon as an ID
             // shows up, or at t=110 at the latest.
-            if (!arrival.Placed && (!string.IsNullOrEmpty(SemiFunc.PlayerGetSteamID(avatar)) || now - arrival.AvatarSince >= JoinSession.SteamIdWait))
+            if (!arrival.Placed && (!string.IsNullOrEmpty(SemiFunc.PlayerGetSteamID(avatar)) || now - arrival.AvatarSince >= SteamIdWait))
             {
                 arrival.Placed = true;
                 Place(arrival, avatar);
@@ -443,8 +443,8 @@ internal static class JoinSession
         joining.Remove(arrival.Player.ActorNumber);
         // These expiries replace the Single.MaxValue set on entry. Example: now=500 and 2 loops
         // gives a shield until 500 + 120 + 30 = 650.
-        settleUntil[arrival.Player.ActorNumber] = now + JoinSession.SettleMargin;
-        cosmeticShieldUntil[arrival.Player.ActorNumber] = now + JoinSession.LongestCosmeticCooldown + JoinSession.CosmeticCheckMargin;
+        settleUntil[arrival.Player.ActorNumber] = now + SettleMargin;
+        cosmeticShieldUntil[arrival.Player.ActorNumber] = now + LongestCosmeticCooldown + CosmeticCheckMargin;
 
         if (!avatar)
             return;
@@ -603,7 +603,7 @@ internal static class JoinSession
             all.Add(spawnPoint.transform);
 
             float used;
-            if (!spawnPointsUsed.TryGetValue(spawnPoint.transform, out used) || now - used >= JoinSession.SpawnPointReuseDelay)
+            if (!spawnPointsUsed.TryGetValue(spawnPoint.transform, out used) || now - used >= SpawnPointReuseDelay)
                 free.Add(spawnPoint.transform);
         }
 
@@ -1038,7 +1038,7 @@ internal static class JoinSession
         if (JoinAccess.RestartingDone(runManager))
             return;
 
-        bool waitedOut = Time.realtimeSinceStartup - restartWaitStart >= JoinSession.OutroWait;
+        bool waitedOut = Time.realtimeSinceStartup - restartWaitStart >= OutroWait;
         foreach (PlayerAvatar avatar in players)
         {
             if (!avatar || !avatar.photonView || JoinAccess.OutroDone(avatar))

@@ -252,7 +252,7 @@ namespace HostEssentials
         internal static void Loading(Player player)
         {
             var shopDoor = ShopKeycardDoor.instance;
-            if (shopDoor && JoinAccess.KeycardState.Invoke(shopDoor) != ShopKeycardDoor.State.Closed)
+            if (shopDoor && JoinAccess.KeycardState(shopDoor) != ShopKeycardDoor.State.Closed)
                 shopDoor.GetComponent<PhotonView>().RPC("StateSetRPC", player, 1);
         }
 
@@ -289,7 +289,7 @@ namespace HostEssentials
                 if (!enemy) continue;
                 // Each entry that EnemySpawned reports false for gets DespawnRPC sent to the
                 // joiner; destroyed entries are skipped.
-                if (!JoinAccess.EnemySpawned.Invoke(enemy))
+                if (!JoinAccess.EnemySpawned(enemy))
                     enemy.photonView.RPC("DespawnRPC", player);
             }
         }
@@ -303,12 +303,12 @@ namespace HostEssentials
                 var view = valuable ? valuable.GetComponent<PhotonView>() : null;
                 // A ViewID of 0 means the view has no network ID yet and cannot be addressed.
                 if (!view || view.ViewID == 0) continue;
-                if (!JoinAccess.ValueSet.Invoke(valuable)) continue;
+                if (!JoinAccess.ValueSet(valuable)) continue;
 
                 // The current dollar value goes first, then DiscoverRPC only for valuables already
                 // discovered.
-                view.RPC("DollarValueSetRPC", player, GameAccess.ValueCurrent.Invoke(valuable));
-                if (JoinAccess.Discovered.Invoke(valuable)) view.RPC("DiscoverRPC", player);
+                view.RPC("DollarValueSetRPC", player, GameAccess.ValueCurrent(valuable));
+                if (JoinAccess.Discovered(valuable)) view.RPC("DiscoverRPC", player);
             }
         }
 
@@ -357,7 +357,7 @@ namespace HostEssentials
 
             // The head is skipped in the loop and replayed last, so its view becomes replayed
             // whenever it has one.
-            var head = GameAccess.PointCurrent.Invoke(round);
+            var head = GameAccess.PointCurrent(round);
             // Holds the last non-null view from ReplayPoint; the surplus message goes through it.
             PhotonView replayed = null;
             var anyCompleted = false;
@@ -367,7 +367,7 @@ namespace HostEssentials
             {
                 // Checked before the head test, so every point, the head included, is tested for
                 // the Complete state.
-                anyCompleted |= GameAccess.PointState.Invoke(point) == ExtractionPoint.State.Complete;
+                anyCompleted |= GameAccess.PointState(point) == ExtractionPoint.State.Complete;
                 if (point == head) continue;
 
                 replayed = ReplayPoint(point, shop, player) ?? replayed;
@@ -379,20 +379,20 @@ namespace HostEssentials
 
                 // Sent after the head's own state, naming the head by view ID, and only when
                 // PointActive reports true.
-                if (JoinAccess.PointActive.Invoke(round))
+                if (JoinAccess.PointActive(round))
                 {
                     round.GetComponent<PhotonView>()
                         .RPC("ExtractionPointActivateRPC", player, head.GetComponent<PhotonView>().ViewID);
                 }
             }
 
-            var surplus = JoinAccess.PointSurplus.Invoke(round);
+            var surplus = JoinAccess.PointSurplus(round);
             // Example: a surplus of 500, no point Complete and at least one point with a view
             // sends ExtractionPointSurplusRPC(500) through the last replayed view; a surplus of 0
             // or any Complete point sends nothing.
             if (surplus != 0 && replayed && !anyCompleted) replayed.RPC("ExtractionPointSurplusRPC", player, surplus);
 
-            if (JoinAccess.AllPointsCompleted.Invoke(round))
+            if (JoinAccess.AllPointsCompleted(round))
                 round.GetComponent<PhotonView>().RPC("ExtractionCompletedAllRPC", player);
         }
 
@@ -423,12 +423,12 @@ namespace HostEssentials
         /// </summary>
         private static ExtractionPoint.State Settled(ExtractionPoint point, bool shop)
         {
-            switch (GameAccess.PointState.Invoke(point))
+            switch (GameAccess.PointState(point))
             {
                 case ExtractionPoint.State.Active:
                 case ExtractionPoint.State.Extracting:
                 case ExtractionPoint.State.LastPoint:
-                    return JoinAccess.TaxReturn.Invoke(point)
+                    return JoinAccess.TaxReturn(point)
                         ? ExtractionPoint.State.LastPoint
                         : ExtractionPoint.State.Failed;
 
@@ -452,7 +452,7 @@ namespace HostEssentials
                 // Skips the joiner's own avatar by owner actor number and sends PlayerDeathRPC
                 // with -1 for each other player that DeadSet reports dead.
                 if (!other || other.photonView.OwnerActorNr == player.ActorNumber) continue;
-                if (GameAccess.DeadSet.Invoke(other)) other.photonView.RPC("PlayerDeathRPC", player, -1);
+                if (GameAccess.DeadSet(other)) other.photonView.RPC("PlayerDeathRPC", player, -1);
             }
         }
 
@@ -467,7 +467,7 @@ namespace HostEssentials
                 if (owner && owner.photonView.OwnerActorNr != player.ActorNumber)
                 {
                     item.photonView.RPC("RPC_UpdateItemState", player, (int)ItemEquippable.ItemState.Equipped,
-                        JoinAccess.ItemSpot.Invoke(item), owner.photonView.ViewID);
+                        JoinAccess.ItemSpot(item), owner.photonView.ViewID);
                 }
             }
         }
@@ -480,7 +480,7 @@ namespace HostEssentials
                 // Sends the bar count and batteryLife, with both flag arguments false, for every
                 // battery that has a PhotonView.
                 if (view)
-                    view.RPC("BatteryFullPercentChangeRPC", player, GameAccess.BatteryBars.Invoke(battery), false,
+                    view.RPC("BatteryFullPercentChangeRPC", player, GameAccess.BatteryBars(battery), false,
                         battery.batteryLife, false);
             }
         }
@@ -491,7 +491,7 @@ namespace HostEssentials
             {
                 var view = item.GetComponent<PhotonView>();
                 // Items whose view has no network ID yet are skipped.
-                if (view && view.ViewID != 0) view.RPC("GetValueRPC", player, JoinAccess.ItemValue.Invoke(item));
+                if (view && view.ViewID != 0) view.RPC("GetValueRPC", player, JoinAccess.ItemValue(item));
             }
         }
 
@@ -499,7 +499,7 @@ namespace HostEssentials
         {
             var shopDoor = ShopKeycardDoor.instance;
             // Only the Open state is replayed here, sent as its int value.
-            if (shopDoor && JoinAccess.KeycardState.Invoke(shopDoor) == ShopKeycardDoor.State.Open)
+            if (shopDoor && JoinAccess.KeycardState(shopDoor) == ShopKeycardDoor.State.Open)
                 shopDoor.GetComponent<PhotonView>().RPC("StateSetRPC", player, (int)ShopKeycardDoor.State.Open);
         }
 
@@ -510,12 +510,12 @@ namespace HostEssentials
                 var view = stand.GetComponent<PhotonView>();
                 if (!view) continue;
 
-                var max = JoinAccess.MaxRerolls.Invoke(stand);
+                var max = JoinAccess.MaxRerolls(stand);
                 // A maximum of 0 is sent and a negative one is not, while the reroll count is sent
                 // only when above zero.
                 if (max >= 0) view.RPC("SyncMaxRerollCountRPC", player, max);
 
-                var rerolls = JoinAccess.Rerolls.Invoke(stand);
+                var rerolls = JoinAccess.Rerolls(stand);
                 if (rerolls > 0) view.RPC("SyncRerollCountRPC", player, rerolls);
             }
         }

@@ -94,10 +94,9 @@ namespace HostEssentials
 
                 foreach (var found in Object.FindObjectsByType<LevelItemSpawner.FoundItem>(FindObjectsSortMode.None))
                 {
-                    var item = (Component)found;
-                    var roomCheck = item.GetComponent<RoomVolumeCheck>();
-                    var attributes = item.GetComponent<ItemAttributes>();
-                    var physics = item.GetComponent<PhysGrabObject>();
+                    var roomCheck = found.GetComponent<RoomVolumeCheck>();
+                    var attributes = found.GetComponent<ItemAttributes>();
+                    var physics = found.GetComponent<PhysGrabObject>();
 
                     // An item counts when it has all three components and any of its current rooms
                     // is an extraction room; it is then logged through ItemPurchase under its
@@ -105,7 +104,7 @@ namespace HostEssentials
                     if (roomCheck && attributes && physics &&
                         roomCheck.CurrentRooms.Exists(room => room && room.Extraction))
                     {
-                        StatsManager.instance.ItemPurchase(Game.AssetName.Invoke(attributes));
+                        StatsManager.instance.ItemPurchase(Game.AssetName(attributes));
                         physics.DestroyPhysGrabObject();
                     }
                 }
@@ -162,7 +161,7 @@ namespace HostEssentials
                     !item.item) return;
 
                 var type = item.item.itemType;
-                var entity = Game.MapEntity.Invoke(mapCustom);
+                var entity = Game.MapEntity(mapCustom);
                 if ((type == SemiFunc.itemType.item_upgrade || type == SemiFunc.itemType.drone) && entity)
                 {
                     hidden.RemoveAll(existing => !existing);

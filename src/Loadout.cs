@@ -87,7 +87,7 @@ internal sealed class Loadout : Feature
     /// </summary>
     private static Item Find(string name)
     {
-        return StatsManager.instance.itemDictionary.Values.FirstOrDefault(item => (bool)(UnityEngine.Object)item && GameAccess.IsNamed(item, name));
+        return StatsManager.instance.itemDictionary.Values.FirstOrDefault(item => item && GameAccess.IsNamed(item, name));
     }
 
     private static void Supply(ItemManager manager)
@@ -160,7 +160,7 @@ internal sealed class Loadout : Feature
         /// </summary>
         private static void Postfix(ItemManager __instance)
         {
-            if (SemiFunc.IsMasterClientOrSingleplayer() && SemiFunc.RunIsLevel() && (bool)StatsManager.instance)
+            if (SemiFunc.IsMasterClientOrSingleplayer() && SemiFunc.RunIsLevel() && StatsManager.instance)
                 Supply(__instance);
         }
     }

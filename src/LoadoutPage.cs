@@ -56,7 +56,7 @@ internal sealed class LoadoutPage : ListPage
     {
         (string label, int count)[] modes = Options();
         List<Item> available = Available();
-        Dictionary<Item, String> names = available.ToDictionary(item => item, DisplayName);
+        Dictionary<Item, string> names = available.ToDictionary(item => item, DisplayName);
 
         foreach (KeyValuePair<string, int> entry in Loadout.Parse(Settings.LoadoutItems.Value))
         {

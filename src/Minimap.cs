@@ -87,9 +87,9 @@ internal sealed class Minimap : Feature
         RestoreHud();
 
         var map = Map.Instance;
-        if ((bool)map && forcedMap && !IsMapToolOpen())
+        if (map && forcedMap && !IsMapToolOpen())
             map.ActiveSet(false);
-        if ((bool)mapCamera && defaultZoom > 0f)
+        if (mapCamera && defaultZoom > 0f)
             mapCamera.orthographicSize = defaultZoom;
 
         // Cleared so a later enable looks up the camera again and captures a fresh default size.
@@ -109,7 +109,7 @@ internal sealed class Minimap : Feature
         // own camera and default size, and a map forced on here is closed as on disable.
         if (!InLevel())
         {
-            if (forcedMap && (bool)Map.Instance && !IsMapToolOpen())
+            if (forcedMap && Map.Instance && !IsMapToolOpen())
                 Map.Instance.ActiveSet(false);
             mapCamera = null;
             mapTexture = null;
@@ -127,7 +127,7 @@ internal sealed class Minimap : Feature
         var mapTool = IsMapToolOpen();
 
         var map = Map.Instance;
-        if ((bool)map)
+        if (map)
         {
             // A map the player opened is already active, so it is never marked as forced and is
             // never closed here.
@@ -157,8 +157,8 @@ internal sealed class Minimap : Feature
 
             // activeTexture is preferred over targetTexture. If neither is set, the last texture
             // found stays cached.
-            var texture = (bool)mapCamera.activeTexture ? mapCamera.activeTexture : mapCamera.targetTexture;
-            if ((bool)texture)
+            var texture = mapCamera.activeTexture ? mapCamera.activeTexture : mapCamera.targetTexture;
+            if (texture)
                 mapTexture = texture;
         }
 
@@ -236,7 +236,7 @@ internal sealed class Minimap : Feature
     /// caches and Gui draws nothing.
     /// </summary>
     private static bool InLevel() => SemiFunc.RunIsLevel()
-                                     && (bool)GameDirector.instance
+                                     && GameDirector.instance
                                      && GameDirector.instance.currentState == GameDirector.gameState.Main;
 
     /// <summary>
@@ -247,9 +247,9 @@ internal sealed class Minimap : Feature
         var avatar = PlayerAvatar.instance;
         // Each link is checked with Unity's bool, so a missing avatar, visuals or arm gives false
         // instead of throwing.
-        var rightArm = (bool)avatar && (bool)avatar.playerAvatarVisuals ? Game.RightArm(avatar.playerAvatarVisuals) : null;
-        var controller = (bool)rightArm ? rightArm.mapToolController : null;
-        return (bool)controller && Game.MapToolActive(controller);
+        var rightArm = avatar && avatar.playerAvatarVisuals ? Game.RightArm(avatar.playerAvatarVisuals) : null;
+        var controller = rightArm ? rightArm.mapToolController : null;
+        return controller && Game.MapToolActive(controller);
     }
 
     private static UnityEngine.Camera FindMapCamera()
@@ -275,7 +275,7 @@ internal sealed class Minimap : Feature
         var marker = DirtFinderMapPlayer.Instance;
         // Acts only while the local player is spectating, the spectate camera is in its normal
         // state and a map marker exists.
-        if (!(bool)avatar || !Game.Spectating(avatar) || !(bool)spectate || !spectate.CheckState(SpectateCamera.State.Normal) || !(bool)marker)
+        if (!avatar || !Game.Spectating(avatar) || !spectate || !spectate.CheckState(SpectateCamera.State.Normal) || !marker)
             return;
 
         var markerTransform = Game.MapPlayerMarker(marker);
@@ -299,7 +299,7 @@ internal sealed class Minimap : Feature
     /// </summary>
     private static void ShiftHud()
     {
-        if (!(bool)HaulUI.instance || !(bool)GoalUI.instance)
+        if (!HaulUI.instance || !GoalUI.instance)
             return;
 
         // The base is captured only once, so repeated Ticks apply the shift to the original
@@ -325,9 +325,9 @@ internal sealed class Minimap : Feature
         // The flag is cleared first, and positions are written back only to indicator instances
         // that still exist.
         hudShifted = false;
-        if ((bool)HaulUI.instance)
+        if (HaulUI.instance)
             HaulUI.instance.showPosition = haulPosition;
-        if ((bool)GoalUI.instance)
+        if (GoalUI.instance)
             GoalUI.instance.showPosition = goalPosition;
     }
 

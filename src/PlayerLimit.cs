@@ -53,7 +53,7 @@ internal sealed class PlayerLimit : Feature
     private void Apply(int maxPlayers)
     {
         var manager = GameManager.instance;
-        if (!(bool)manager || applied == maxPlayers)
+        if (!manager || applied == maxPlayers)
             return;
 
         applied = maxPlayers;

@@ -90,7 +90,7 @@ internal sealed class SaveProtection : Feature
     [HarmonyPatch(typeof(RunManager), nameof(RunManager.ChangeLevel))]
     private static class ChangeLevelPatch
     {
-        private static void Prefix(RunManager __instance, ref bool _completedLevel, ref bool _levelFailed, ref RunManager.ChangeLevelType _changeLevelType, out Nullable<bool> __state, bool __runOriginal)
+        private static void Prefix(RunManager __instance, ref bool _completedLevel, ref bool _levelFailed, ref RunManager.ChangeLevelType _changeLevelType, out bool? __state, bool __runOriginal)
         {
             // __state carries the moon-changed flag to the finalizer only in the arena case and
             // stays null otherwise. A false __runOriginal means an earlier prefix already skipped
@@ -141,7 +141,7 @@ internal sealed class SaveProtection : Feature
         /// Harmony runs a finalizer even when ChangeLevel throws, so the block is always lifted.
         /// restoreAfterSwitch is cleared before Restore, so a failing load is not retried here.
         /// </summary>
-        private static void Finalizer(RunManager __instance, Nullable<bool> __state)
+        private static void Finalizer(RunManager __instance, bool? __state)
         {
             saveBlocked = false;
             if (!restoreAfterSwitch)
