@@ -116,7 +116,7 @@ internal static class ExtractionButton
         if (!SemiFunc.IsMultiplayer())
             return true;
         Player master = PhotonNetwork.MasterClient;
-        return master != null && master.CustomProperties.ContainsKey("HostEssentials.ExtractionConfirm");
+        return master != null && master.CustomProperties.ContainsKey(ExtractionConfirm.HoldKey);
     }
 
     /// <summary>

@@ -126,7 +126,7 @@ internal sealed class ExtractionConfirm : Feature
     {
         // Only the master client handles the event, and only when its payload is an int view id;
         // any other payload is dropped.
-        if (photonEvent.Code != 176 || !PhotonNetwork.IsMasterClient
+        if (photonEvent.Code != ExtractionButton.PressEventCode || !PhotonNetwork.IsMasterClient
             || photonEvent.CustomData is not int viewId)
         {
             return;

@@ -60,7 +60,7 @@ internal sealed class Loadout : Feature
             if (id.Length == 0)
                 continue;
 
-            var count = -1;
+            var count = PerPlayer;
             if (parts.Length > 1 && int.TryParse(parts[1].Trim(), out var parsed) && parsed >= 0)
             {
                 if (parsed == 0)
@@ -79,7 +79,7 @@ internal sealed class Loadout : Feature
     /// "name#count".
     /// </summary>
     internal static string Serialize(IEnumerable<KeyValuePair<string, int>> entries)
-        => string.Join(";", entries.Select(entry => entry.Value == -1 ? entry.Key : $"{entry.Key}#{entry.Value}"));
+        => string.Join(";", entries.Select(entry => entry.Value == PerPlayer ? entry.Key : $"{entry.Key}#{entry.Value}"));
 
     /// <summary>
     /// Destroyed items are skipped by Unity's bool check. Returns null when nothing matches, and
@@ -115,7 +115,7 @@ internal sealed class Loadout : Feature
                 wanted.Add(item);
             // A repeated name overwrites the earlier target instead of adding to it. Example: four
             // players, an entry "X" and one X already purchased give 4 - 1 = 3.
-            missing[item] = (value == -1 ? players : value) - purchased.Count(owned => owned == item);
+            missing[item] = (value == PerPlayer ? players : value) - purchased.Count(owned => owned == item);
         }
 
         // Counts slots per volume type from the manager's volume list. Each purchased item then

@@ -99,11 +99,11 @@ internal sealed class LoadoutPage : ListPage
             (Texts.Get(Text.Off), 0),
             (Texts.Get(Text.PerPlayer), 100)
         };
-        for (int count = 1; count <= 20; count++)
+        for (int count = 1; count <= Loadout.MaxCount; count++)
         {
             // The bar fill is count * 5 percent, e.g. 7 gives 35 and 20 gives 100, the same fill
             // Per player shows.
-            options.Add((count.ToString(CultureInfo.InvariantCulture), count * 100 / 20));
+            options.Add((count.ToString(CultureInfo.InvariantCulture), count * 100 / Loadout.MaxCount));
         }
         return options.ToArray();
     }
@@ -146,7 +146,7 @@ internal sealed class LoadoutPage : ListPage
         if (!chosen.TryGetValue(item, out int machines)) { return OffOption; }
         // A saved count of 3 maps to index 4, labelled 3; a count above 20 maps past the end, and
         // AddRow's clamp shows it as 20.
-        return machines == -1 ? PerPlayerOption : PerPlayerOption + machines;
+        return machines == Loadout.PerPlayer ? PerPlayerOption : PerPlayerOption + machines;
     }
 
     /// <summary>
@@ -155,7 +155,7 @@ internal sealed class LoadoutPage : ListPage
     private void Changed(Item item, int option)
     {
         if (option == OffOption) { chosen.Remove(item); }
-        else { chosen[item] = option == PerPlayerOption ? -1 : option - 1; }
+        else { chosen[item] = option == PerPlayerOption ? Loadout.PerPlayer : option - 1; }
         // Only shown items with a choice are written, in row order, followed unchanged by the
         // entries no available item matched, so those entries survive a change.
         Settings.LoadoutItems.Value = Loadout.Serialize(
