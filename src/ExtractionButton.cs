@@ -237,16 +237,16 @@ internal static class ExtractionButton
         // The button is found in the copy by its path below the source.
         Transform button = copy.transform.Find(buttonPath);
         // The aim hull covers the button's whole top-level part below the copy.
-        Transform level = button;
-        while (level.parent != copy.transform)
-            level = level.parent;
+        Transform topPart = button;
+        while (topPart.parent != copy.transform)
+            topPart = topPart.parent;
         return new Station
         {
             Root = copy,
             Button = button,
             ButtonMaterial = button.GetComponent<Renderer>().material,
             Light = copy.GetComponentInChildren<UnityEngine.Light>(true),
-            ButtonRenderers = level.GetComponentsInChildren<MeshRenderer>(true),
+            ButtonRenderers = topPart.GetComponentsInChildren<MeshRenderer>(true),
         };
     }
 

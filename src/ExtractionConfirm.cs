@@ -46,7 +46,7 @@ internal sealed class ExtractionConfirm : Feature
     /// It stays null until LeftToOtherMod is first read, then holds the result, so the plugin
     /// lookup and the warning happen only once.
     /// </summary>
-    private static bool? otherConfirmMod;
+    private static bool? otherConfirmModLoaded;
 
     internal ExtractionConfirm() : base("ExtractionConfirm") { }
 
@@ -67,15 +67,15 @@ internal sealed class ExtractionConfirm : Feature
         get
         {
             // The first read does the lookup and every later read returns the cached answer.
-            if (otherConfirmMod == null)
+            if (otherConfirmModLoaded == null)
             {
-                otherConfirmMod = Chainloader.PluginInfos.ContainsKey(OtherConfirmMod);
-                if (otherConfirmMod.Value)
+                otherConfirmModLoaded = Chainloader.PluginInfos.ContainsKey(OtherConfirmMod);
+                if (otherConfirmModLoaded.Value)
                 {
                     Plugin.Log.LogWarning("ExtractionPointConfirmButton is installed; extraction confirm turned off.");
                 }
             }
-            return otherConfirmMod.Value;
+            return otherConfirmModLoaded.Value;
         }
     }
 

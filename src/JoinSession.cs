@@ -202,8 +202,8 @@ internal static class JoinSession
         if (player == null)
             return;
 
-        Arrival dying;
-        joining.TryGetValue(player.ActorNumber, out dying);
+        Arrival arrival;
+        joining.TryGetValue(player.ActorNumber, out arrival);
         joining.Remove(player.ActorNumber);
         lateJoiners.Remove(player.ActorNumber);
         cosmeticShieldUntil.Remove(player.ActorNumber);
@@ -229,7 +229,7 @@ internal static class JoinSession
         // still stays dead.
         bool dead = GameAccess.DeadSet(avatar);
         bool earlier;
-        if (!dead && dying != null && departures.TryGetValue(steamId, out earlier))
+        if (!dead && arrival != null && departures.TryGetValue(steamId, out earlier))
             dead = earlier;
         departures[steamId] = dead;
     }

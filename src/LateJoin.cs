@@ -330,9 +330,9 @@ namespace HostEssentials
 
             // Re-adds each object in both haul lists, skipping destroyed entries and those without
             // a PhotonView.
-            foreach (var obj in round.dollarHaulList)
+            foreach (var valuable in round.dollarHaulList)
             {
-                var view = obj ? obj.GetComponent<PhotonView>() : null;
+                var view = valuable ? valuable.GetComponent<PhotonView>() : null;
                 if (view) view.RPC("AddToDollarHaulListRPC", player);
             }
 

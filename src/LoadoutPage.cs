@@ -143,10 +143,10 @@ internal sealed class LoadoutPage : ListPage
     /// </summary>
     private int OptionOf(Item item)
     {
-        if (!chosen.TryGetValue(item, out int machines)) { return OffOption; }
+        if (!chosen.TryGetValue(item, out int count)) { return OffOption; }
         // A saved count of 3 maps to index 4, labelled 3; a count above 20 maps past the end, and
         // AddRow's clamp shows it as 20.
-        return machines == Loadout.PerPlayer ? PerPlayerOption : PerPlayerOption + machines;
+        return count == Loadout.PerPlayer ? PerPlayerOption : PerPlayerOption + count;
     }
 
     /// <summary>

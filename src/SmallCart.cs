@@ -239,7 +239,7 @@ internal sealed class SmallCart : Feature
             1 << LayerMask.NameToLayer("PhysGrabObject"),
             QueryTriggerInteraction.Ignore);
         // A set, because one item with several colliders is hit several times.
-        var low = new HashSet<PhysGrabObject>();
+        var loose = new HashSet<PhysGrabObject>();
         for (var i = 0; i < count; i++)
         {
             if (!hits[i])
@@ -248,9 +248,9 @@ internal sealed class SmallCart : Feature
             // Items someone is grabbing, items this cart already holds, and items that are neither
             // valuable nor cosmetic stay where they are.
             if (item != null && item.playerGrabbing.Count == 0 && !held.Contains(item) && TakesIn(item))
-                low.Add(item);
+                loose.Add(item);
         }
-        foreach (var item in low)
+        foreach (var item in loose)
         {
             AbsorbEffect.Play(item, basket);
             held.Add(item);
@@ -353,15 +353,15 @@ internal sealed class SmallCart : Feature
             // destroyed, or whose cart has no RoomVolumeCheck.
             if (carried.Count == 0 || !carried.TryGetValue(__instance, out var cart) || !cart)
                 return true;
-            var basket = cart.GetComponent<RoomVolumeCheck>();
-            if (!basket)
+            var cartRooms = cart.GetComponent<RoomVolumeCheck>();
+            if (!cartRooms)
                 return true;
             // The cart's rooms, truck flag and extraction flag are copied, and returning false
             // skips the game's check, so the item's own position plays no part.
             __instance.CurrentRooms.Clear();
-            __instance.CurrentRooms.AddRange(basket.CurrentRooms);
-            GameAccess.InTruck(__instance) = GameAccess.InTruck(basket);
-            Game.InExtractionPoint(__instance) = Game.InExtractionPoint(basket);
+            __instance.CurrentRooms.AddRange(cartRooms.CurrentRooms);
+            GameAccess.InTruck(__instance) = GameAccess.InTruck(cartRooms);
+            Game.InExtractionPoint(__instance) = Game.InExtractionPoint(cartRooms);
             return false;
         }
     }

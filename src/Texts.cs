@@ -926,18 +926,18 @@ internal static class Texts {
     internal static string Get(Text key) {
         // The code is read on every call, because comparing it with cachedCode is the only way the
         // cache notices a language change.
-        string changedCode = SemiFunc.LocaleGetCode();
+        string code = SemiFunc.LocaleGetCode();
         // The null check forces the first lookup, and after that only a changed code does.
         // Example: calls made while the game reports de-DE, de-DE and then fr-FR search Locales
         // twice, on the first and third call. The second call reuses the German row without
         // searching.
-        if (cachedValues == null || changedCode != cachedCode) {
+        if (cachedValues == null || code != cachedCode) {
             // Both fields are written together, so the next call with the same code skips IndexOf.
             // IndexOf never returns a negative number and never returns more than the last
             // position of Locales. The row index is therefore always within Values, as long as the
             // two tables keep the same length.
-            cachedCode = changedCode;
-            cachedValues = Values[IndexOf(changedCode)];
+            cachedCode = code;
+            cachedValues = Values[IndexOf(code)];
         }
         // Example: in the English row, a key whose integer value is 22 yields OFF and 23 yields
         // ON. The same key values in the French row yield DÉSACTIVÉ and ACTIVÉ, and in the German
