@@ -202,8 +202,7 @@ internal static class JoinSession
         if (player == null)
             return;
 
-        Arrival arrival;
-        joining.TryGetValue(player.ActorNumber, out arrival);
+        joining.TryGetValue(player.ActorNumber, out Arrival arrival);
         joining.Remove(player.ActorNumber);
         lateJoiners.Remove(player.ActorNumber);
         cosmeticShieldUntil.Remove(player.ActorNumber);
@@ -228,8 +227,7 @@ internal static class JoinSession
         // record is kept. For example, someone who left dead, rejoined, and left again mid-join
         // still stays dead.
         bool dead = GameAccess.DeadSet(avatar);
-        bool earlier;
-        if (!dead && arrival != null && departures.TryGetValue(steamId, out earlier))
+        if (!dead && arrival != null && departures.TryGetValue(steamId, out bool earlier))
             dead = earlier;
         departures[steamId] = dead;
     }
@@ -323,8 +321,7 @@ internal static class JoinSession
     /// </summary>
     internal static void OnModulesReady(Photon.Realtime.Player sender)
     {
-        Arrival arrival;
-        if (sender == null || !levelActive || !SemiFunc.IsMasterClient() || !joining.TryGetValue(sender.ActorNumber, out arrival) || arrival.ArriveAt >= 0f)
+        if (sender == null || !levelActive || !SemiFunc.IsMasterClient() || !joining.TryGetValue(sender.ActorNumber, out Arrival arrival) || arrival.ArriveAt >= 0f)
             return;
 
         if (SemiFunc.RunIsLobby())
@@ -343,8 +340,7 @@ internal static class JoinSession
     /// </summary>
     internal static void OnLoadingFinished(PlayerAvatar avatar)
     {
-        Arrival arrival;
-        if (!levelActive || !SemiFunc.IsMasterClient() || avatar.photonView == null || !joining.TryGetValue(avatar.photonView.OwnerActorNr, out arrival) || arrival.ArriveAt >= 0f)
+        if (!levelActive || !SemiFunc.IsMasterClient() || avatar.photonView == null || !joining.TryGetValue(avatar.photonView.OwnerActorNr, out Arrival arrival) || arrival.ArriveAt >= 0f)
             return;
 
         if (!arrival.FlagsSent)
@@ -602,8 +598,7 @@ internal static class JoinSession
 
             all.Add(spawnPoint.transform);
 
-            float used;
-            if (!spawnPointsUsed.TryGetValue(spawnPoint.transform, out used) || now - used >= SpawnPointReuseDelay)
+            if (!spawnPointsUsed.TryGetValue(spawnPoint.transform, out float used) || now - used >= SpawnPointReuseDelay)
                 free.Add(spawnPoint.transform);
         }
 
@@ -862,8 +857,7 @@ internal static class JoinSession
             if (GameAccess.Disabled(avatar) || GameAccess.InTruck(avatar.RoomVolumeCheck))
                 continue;
 
-            float until;
-            if (!settleUntil.TryGetValue(avatar.photonView.OwnerActorNr, out until) || now >= until)
+            if (!settleUntil.TryGetValue(avatar.photonView.OwnerActorNr, out float until) || now >= until)
                 return false;
         }
         return true;
@@ -938,8 +932,7 @@ internal static class JoinSession
         cosmeticRecipients.Clear();
         foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerListOthers)
         {
-            float until;
-            if (cosmeticShieldUntil.TryGetValue(player.ActorNumber, out until) && now < until)
+            if (cosmeticShieldUntil.TryGetValue(player.ActorNumber, out float until) && now < until)
                 shielded = true;
             else
                 cosmeticRecipients.Add(player);
