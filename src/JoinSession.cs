@@ -128,7 +128,7 @@ internal static class JoinSession
         "DestroyHingeRPC",
         "SetBrokenRPC"
     };
-    private static readonly List<Photon.Realtime.Player> cosmeticRecipients = new List<Photon.Realtime.Player>();
+    private static readonly List<Player> cosmeticRecipients = new List<Player>();
     private static readonly HashSet<PlayerAvatar> outroAvatars = new HashSet<PlayerAvatar>();
     private static readonly List<PlayerAvatar> wipeIgnored = new List<PlayerAvatar>();
 
@@ -177,7 +177,7 @@ internal static class JoinSession
     /// Only the master in a live level tracks the newcomer. Both timers are set to Single.MaxValue,
     /// so the player stays shielded and settling until Arrive sets real expiry times.
     /// </summary>
-    internal static void OnPlayerEntered(Photon.Realtime.Player player)
+    internal static void OnPlayerEntered(Player player)
     {
         if (!LevelLive || !SemiFunc.IsMasterClient())
             return;
@@ -197,7 +197,7 @@ internal static class JoinSession
     /// Bookkeeping is cleared on every client, but only the master in a live level drops items and
     /// records how the player left.
     /// </summary>
-    internal static void OnPlayerLeft(Photon.Realtime.Player player)
+    internal static void OnPlayerLeft(Player player)
     {
         if (player == null)
             return;
@@ -319,7 +319,7 @@ internal static class JoinSession
     /// Ignored unless the sender is a tracked joiner whose arrival is not yet scheduled. Outside
     /// the lobby, it only sends the flags, and OnLoadingFinished schedules the arrival.
     /// </summary>
-    internal static void OnModulesReady(Photon.Realtime.Player sender)
+    internal static void OnModulesReady(Player sender)
     {
         if (sender == null || !levelActive || !SemiFunc.IsMasterClient() || !joining.TryGetValue(sender.ActorNumber, out Arrival arrival) || arrival.ArriveAt >= 0f)
             return;
@@ -497,7 +497,7 @@ internal static class JoinSession
 
     // Views not owned by this client are handed to it for the one RPC and
     // given back afterwards.
-    private static void SendFlags(Photon.Realtime.Player target, List<PhotonView> views)
+    private static void SendFlags(Player target, List<PhotonView> views)
     {
         // Views this client owns send directly; the rest are collected for the ownership loan.
         int local = PhotonNetwork.LocalPlayer.ActorNumber;
@@ -625,7 +625,7 @@ internal static class JoinSession
     /// Sends the Steam lobby ID to this one player through RunManager's view; skipped if either is
     /// unavailable.
     /// </summary>
-    private static void SendSteamLobby(Photon.Realtime.Player player)
+    private static void SendSteamLobby(Player player)
     {
         string lobbyId = JoinAccess.SteamLobbyId();
         PhotonView view = RunManagerView();
@@ -930,7 +930,7 @@ internal static class JoinSession
         float now = Time.realtimeSinceStartup;
         bool shielded = false;
         cosmeticRecipients.Clear();
-        foreach (Photon.Realtime.Player player in PhotonNetwork.PlayerListOthers)
+        foreach (Player player in PhotonNetwork.PlayerListOthers)
         {
             if (cosmeticShieldUntil.TryGetValue(player.ActorNumber, out float until) && now < until)
                 shielded = true;
@@ -940,7 +940,7 @@ internal static class JoinSession
         if (!shielded)
             return false;
 
-        foreach (Photon.Realtime.Player player in cosmeticRecipients)
+        foreach (Player player in cosmeticRecipients)
             view.RPC("ExtractRPC", player);
 
         Plugin.Log.LogInfo("Cosmetic box extracted; players who joined this level do not get it, so they are not dropped.");
@@ -1104,7 +1104,7 @@ internal static class JoinSession
     /// </summary>
     private sealed class Arrival
     {
-        internal Photon.Realtime.Player Player;
+        internal Player Player;
         internal float EnteredAt;
         internal bool Spawned;
         internal bool Placed;
