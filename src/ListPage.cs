@@ -156,11 +156,11 @@ internal abstract class ListPage : MonoBehaviour
     {
         if (closing) { return; }
         closing = true;
-        MenuManager instance = MenuManager.instance;
+        MenuManager manager = MenuManager.instance;
         // A page opened over another only reactivates that page and does not open Settings.
-        if (MenuAccess.OnTopOfOtherPage(page)) { instance.PageReactivatePageUnderThisPage(page); return; }
-        instance.PageCloseAll();
-        instance.PageOpen(MenuPageIndex.Settings, false);
+        if (MenuAccess.OnTopOfOtherPage(page)) { manager.PageReactivatePageUnderThisPage(page); return; }
+        manager.PageCloseAll();
+        manager.PageOpen(MenuPageIndex.Settings, false);
     }
 
     protected void EndGroup()
